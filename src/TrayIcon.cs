@@ -41,7 +41,7 @@ namespace Calbelia.Pen
       private static MenuEntry[] MenuTable;
 
       private IContainer objContainer;
-      private System.Timers.Timer eventTimer;
+      private System.Windows.Forms.Timer eventTimer;
       private NotifyIcon iconTray;
 
       private Icon iconQuarter;
@@ -109,9 +109,9 @@ namespace Calbelia.Pen
          OnRefreshStatus();
 
          // Create, initialize and start the timer
-         eventTimer = new System.Timers.Timer();
-         // System.Timers.Timer raises Elapsed on a thread-pool thread, not on the UI thread.
-         eventTimer.Elapsed += new ElapsedEventHandler(this.OnTimer);
+         eventTimer = new System.Windows.Forms.Timer();
+         // A Windows Forms timer raises Tick on the UI thread, the only one that may touch the tray icon.
+         eventTimer.Tick += new EventHandler(this.OnTimer);
          eventTimer.Interval = 2000;
          eventTimer.Start();
       }
@@ -240,7 +240,10 @@ namespace Calbelia.Pen
             switch (enumId)
             {
                case EntryEnum.OpenMyPenDocuments:
-                  MyPenDocument.Launch();
+                  if (!MyPenDocumentsIsOpen())
+                  {
+                     MyPenDocument.Launch();
+                  }
                   break;
 
                case EntryEnum.SearchPenDocuments:
@@ -468,7 +471,7 @@ namespace Calbelia.Pen
       private string strTooltip;
 
       // OnTimer	
-      private void OnTimer(Object sender, ElapsedEventArgs e)
+      private void OnTimer(Object sender, EventArgs e)
       {
          try
          {
