@@ -449,14 +449,9 @@ namespace Calbelia.Pen
             // MinValue means no download is recorded, so the label is shown with no date after it.
             if (dtLastDownload != DateTime.MinValue)
             {
-               string sDate = dtLastDownload.ToString();
-               // Keeps only the date part of the current culture's format by cutting at the first
-               // space. For example, "05/03/2012 14:10:00" becomes "05/03/2012".
-               int index = sDate.IndexOf(' ');
-               if (index != -1)
-               {
-                  sDate = sDate.Substring(0, index);
-               }
+               // Only the date part, in the current culture's short date format, which may itself
+               // hold spaces. For example, "2012. 03. 05." in Hungarian.
+               string sDate = dtLastDownload.ToShortDateString();
 
                sToolTip += sDate;
             }

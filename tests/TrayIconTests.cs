@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -103,6 +104,14 @@ public class TrayIconTests : IClassFixture<Folder>, IDisposable
          Assert.True(icon.Visible);
          Assert.StartsWith("Battery level: 80%", icon.Text);
          Assert.EndsWith("Last download: " + new DateTime(2026, 12, 1).ToShortDateString(), icon.Text);
+
+         // A short date format with spaces in it keeps its whole date.
+         CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+         Thread.CurrentThread.CurrentCulture = new CultureInfo("hu-HU");
+         tray.OnRefreshStatus();
+         string sDate = new DateTime(2026, 12, 1).ToShortDateString();
+         Thread.CurrentThread.CurrentCulture = culture;
+         Assert.EndsWith("Last download: " + sDate, icon.Text);
 
          // Above each limit the higher icon, at a limit the lower one.
          foreach (var level in new[] { Tuple.Create(76, "iconFull"), Tuple.Create(75, "iconThreeQuarters"), Tuple.Create(26, "iconHalf"), Tuple.Create(25, "iconQuarter") })
