@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
-using System.Timers;
 using System.Text;
 using Calbelia.Pen.Utils;
 
