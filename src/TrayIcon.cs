@@ -450,9 +450,7 @@ namespace Calbelia.Pen
             {
                // Only the date part, in the current culture's short date format, which may itself
                // hold spaces. For example, "2012. 03. 05." in Hungarian.
-               string sDate = dtLastDownload.ToShortDateString();
-
-               sToolTip += sDate;
+               sToolTip += dtLastDownload.ToShortDateString();
             }
 
             iconTray.Text = sToolTip;
