@@ -302,9 +302,8 @@ namespace Calbelia.Pen
                Process.Start(cmd);
             }
          }
-         catch (Exception e)
+         catch (Exception)
          {
-            e.ToString();
             MessageBox.Show(LResManager.GetString(UIPackage.LPenLib, "tray_error"), "", MessageBoxButtons.OK, MessageBoxIcon.Error);
          }
       }
@@ -484,7 +483,7 @@ namespace Calbelia.Pen
          }
          catch
          {
-         };
+         }
       }
    }
 
